@@ -190,18 +190,18 @@ internal class Bridge {
   /// <summary>
   /// Accepts only a drive letter, a colon and a separator, with no later colon, so UNC paths and
   /// stream names fail. GetFullPath resolves ".." segments. Network drives are refused, and
-  /// trailing backslashes are trimmed except on a root such as "C:\".
+  /// trailing separators are trimmed except on a root such as "C:\".
   /// </summary>
   private static string FLocal(string path) {
     if (!Regex.IsMatch(path,@"^[A-Za-z]:[\\/]") || path.Substring(2).Contains(":")) throw new IOException("Scegli un file o una cartella su un’unità locale.");
     path=Path.GetFullPath(path);
     if (new DriveInfo(Path.GetPathRoot(path)).DriveType==DriveType.Network) throw new IOException("Le unità di rete non sono supportate.");
-    return path.Length<=3 ? path : path.TrimEnd('\\');
+    return path.Length<=3 ? path : path.TrimEnd(Path.DirectorySeparatorChar);
   }
   private static bool FOutside(string parent,string other) {
-    // The trailing backslash stops sibling prefixes matching: "C:\Foto2\" does not start with
+    // The trailing separator stops sibling prefixes matching: "C:\Foto2\" does not start with
     // "C:\Foto\", so it is outside. Equal paths count as inside.
-    string p=parent.TrimEnd('\\')+"\\",o=other.TrimEnd('\\')+"\\";
+    string p=parent.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,o=other.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
     return !o.StartsWith(p,StringComparison.OrdinalIgnoreCase);
   }
   private static void FPlainPath(string path) {
@@ -239,7 +239,7 @@ internal class Bridge {
   /// </summary>
   private static List<FItem> FWalk(FJob j,string root,bool recurse,bool keepDirs) {
     var rows=new List<FItem>();
-    var pending=new Stack<string>(); pending.Push(root); string rootPrefix=root.TrimEnd('\\')+"\\";
+    var pending=new Stack<string>(); pending.Push(root); string rootPrefix=root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
     while (pending.Count>0) {
       j.Check(); string folder=pending.Pop(); j.File=folder;
       try {
@@ -603,7 +603,7 @@ internal class Bridge {
           string folder=p.Root; FPlainPath(folder);
           // Folders are created one level at a time; each name is validated, and each created
           // folder must not be a link.
-          foreach (var component in parent.Substring(p.Root.Length).Split(new[]{'\\'},StringSplitOptions.RemoveEmptyEntries)) { FName(component); folder=Path.Combine(folder,component); Directory.CreateDirectory(folder); if ((File.GetAttributes(folder) & FBlocked)!=0) throw new IOException("Collegamento non ammesso: "+folder); }
+          foreach (var component in parent.Substring(p.Root.Length).Split(new[]{Path.DirectorySeparatorChar},StringSplitOptions.RemoveEmptyEntries)) { FName(component); folder=Path.Combine(folder,component); Directory.CreateDirectory(folder); if ((File.GetAttributes(folder) & FBlocked)!=0) throw new IOException("Collegamento non ammesso: "+folder); }
           if (item.Directory) continue;
           string expected=null;
           // The expected digest comes from the read that writes the copy; verify hashes the temp
