@@ -10,6 +10,8 @@ using System.Web.Script.Serialization;
 
 internal static class Program {
   private static void Main() {
+    // JSON lines are UTF-8 whatever the locale says.
+    Console.InputEncoding=Console.OutputEncoding=new System.Text.UTF8Encoding(false);
     var bridge=new Bridge(); var output=new object(); var running=new List<Thread>(); string line;
     while ((line=Console.ReadLine())!=null) {
       if (line.Trim()=="") continue;
