@@ -9,7 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO; using System.IO.Compression;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -551,11 +551,11 @@ internal class Bridge {
             // offset.
             j.File=FPart(++number); FTempFile(Path.Combine(p.Root,j.File),(path,output)=>FStream(j,input,output,hash,Math.Min(size-offset,p.PartSize)),path => { });
           }
-        var man=new FManifest {Version=1,Name=source.Rel,Size=size,PartSize=p.PartSize,SHA256=FDigest(hash)}; var serializer=new JavaScriptSerializer();
+        var man=new FManifest {Version=1,Name=source.Rel,Size=size,PartSize=p.PartSize,SHA256=FDigest(hash)};
         // CreateNew refuses an existing index; the text is written as UTF-8 without a byte order
         // mark.
         using (var output=new FileStream(Path.Combine(p.Root,"indice.usplit.json"),FileMode.CreateNew,FileAccess.Write,FileShare.None))
-        using (var writer=new StreamWriter(output,new System.Text.UTF8Encoding(false))) writer.Write(serializer.Serialize(man));
+        using (var writer=new StreamWriter(output,new System.Text.UTF8Encoding(false))) writer.Write(new JavaScriptSerializer().Serialize(man));
         j.Title="Segmenti e indice creati"; j.Number("Segmenti",number);
       }
     }
