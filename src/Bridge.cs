@@ -415,8 +415,8 @@ internal class Bridge {
     // Renaming changes the originals only with no target; otherwise renamed copies go to a new
     // folder.
     var p=new FPlan {Kind=kind,Rename=rename && target==""};
-    string tool=rename ? "Rinominati" : (organize ? "Ordinati" : (kind=="trasloco-pc" ? "PC Transfer" : "Backup"));
-    string destination=p.Rename ? root : FNewFolder(target,tool);
+    string folderLabel=rename ? "Rinominati" : (organize ? "Ordinati" : (kind=="trasloco-pc" ? "PC Transfer" : "Backup"));
+    string destination=p.Rename ? root : FNewFolder(target,folderLabel);
     string pattern=FVal(a,"pattern","{nome}-{n}"); if (rename && (pattern.Length>120 || pattern.Trim()=="")) throw new ArgumentException("Inserisci un modello di nome valido.");
     // Numbers are zero-padded to digits: 7 with 3 digits gives "007", while 1234 keeps all four.
     string order=FVal(a,"order","name"); int sequence=FInt(a,"start",1,0,999999),digits=FInt(a,"digits",3,1,8);
