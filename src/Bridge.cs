@@ -281,7 +281,7 @@ internal class Bridge {
     foreach (var value in sizes) {
       needed+=((value+cluster-1)/cluster)*cluster;
       // Files over 4294967295 bytes are counted as too large only on FAT or FAT32.
-      if (value>4294967295 && (format=="FAT32" || format=="FAT")) tooLarge++;
+      if (value>uint.MaxValue && (format=="FAT32" || format=="FAT")) tooLarge++;
     }
     if (report) { j.Size("Spazio stimato",needed); j.Size("Libero · "+format,free); if (needed<=free) j.Size("Libero dopo la copia",free-needed); else j.Size("Spazio mancante",needed-free); }
     if (needed>free) j.Warn("Spazio libero insufficiente nell’unità scelta.");
@@ -327,7 +327,7 @@ internal class Bridge {
     if (tool=="duplicate-finder") { FDups(j,all); return; }
     if (tool=="copy-verify") { FCompare(j,all,FWalk(j,target,true,false)); return; }
     // Rows list files largest first, with each file's type and whether it exceeds the FAT limit.
-    if (tool=="usb-space") { j.Size("Dimensione file",bytes); bool ok=FCapacity(j,target,all.Select(f=>f.Size),true); j.Title=files==0 ? "Nessun file da copiare" : (!ok ? "La copia non entrerebbe nell’unità" : (j.Problems>0 ? "C’è spazio per i file analizzati. Controlla le esclusioni" : "C’è spazio per i file analizzati")); j.Columns=new[]{"File","Dimensione in byte","Tipo","Dimensione su FAT32"}; j.Facet=2; j.FacetName="Tipo"; foreach (var f in all.OrderByDescending(f=>f.Size)) j.Rows.Add(new[] {f.Src,f.Size.ToString(),FCategory(f.Src),f.Size>4294967295 ? "Oltre il limite" : "Entro il limite"}); return; }
+    if (tool=="usb-space") { j.Size("Dimensione file",bytes); bool ok=FCapacity(j,target,all.Select(f=>f.Size),true); j.Title=files==0 ? "Nessun file da copiare" : (!ok ? "La copia non entrerebbe nell’unità" : (j.Problems>0 ? "C’è spazio per i file analizzati. Controlla le esclusioni" : "C’è spazio per i file analizzati")); j.Columns=new[]{"File","Dimensione in byte","Tipo","Dimensione su FAT32"}; j.Facet=2; j.FacetName="Tipo"; foreach (var f in all.OrderByDescending(f=>f.Size)) j.Rows.Add(new[] {f.Src,f.Size.ToString(),FCategory(f.Src),f.Size>uint.MaxValue ? "Oltre il limite" : "Entro il limite"}); return; }
     if (!backup && !rename && tool!="folder-organizer") throw new ArgumentException("Strumento non riconosciuto.");
     j.Size("Dimensione file",bytes); if (files==0) { j.Title="Nessun file disponibile"; return; }
     // sources[0] is the root only for in-place rename, which allows a single source.
